@@ -410,12 +410,12 @@ namespace XComCPV.Service
                         {
                             CreateComment = "Created by Recipe Manager",
                             CreateCredential = _umService.LastUserAccountLogonName,
-                            CreateLocation = CPVBusinessLogic.GetHostname(),
+                            CreateLocation = CPVNetwork.GetHostname(),
                             GpSuiteBinPath = DirManager.Instance.GpPrograms.GpSuite.AbsPath,
                             GpSuiteDataPath = DirManager.Instance.GpData.Config.AbsPath,
                             GpSuiteVersion = CPVBusinessLogic.GetSuiteVersion(),
                             GpSuiteInterfaceVersion = "1.1.0.0",
-                            Hostname = CPVBusinessLogic.GetHostname(),
+                            Hostname = CPVNetwork.GetHostname(),
                             HwCameraName = GetCameraType(),
                             HwFlashControllerName = GetFlashControllerName(),
                             HwIoCardName = GetHardwareIoCards(),
@@ -504,7 +504,7 @@ namespace XComCPV.Service
                 // The same host name is written to Hostname by WriteInspectionSystemMonitorEntry,
                 // so this removes that entry. Every entry with this Hostname is removed, not just
                 // one.
-                string hostName = CPVBusinessLogic.GetHostname();
+                string hostName = CPVNetwork.GetHostname();
 
                 // The host name is supplied as the @0 argument rather than being spliced into the
                 // predicate text.

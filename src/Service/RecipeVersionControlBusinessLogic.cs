@@ -5,13 +5,13 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Reflection;
-using Isra.CPV.Core.Log.Interf;
-using Isra.CPV.Core.Auxilary.Extensions;
-using Isra.CPV.Service.Base.Grpc.Client;
-using Isra.CPV.Core.Model.Base;
-using Isra.CPV.Core.Model.Service;
-using Isra.CPV.Service.VersionControl.Interf;
-using Isra.CPV.Service.VersionControl.Grpc.Client;
+using Obletra.CPV.Core.Log.Interf;
+using Obletra.CPV.Core.Auxilary.Extensions;
+using Obletra.CPV.Service.Base.Grpc.Client;
+using Obletra.CPV.Core.Model.Base;
+using Obletra.CPV.Core.Model.Service;
+using Obletra.CPV.Service.VersionControl.Interf;
+using Obletra.CPV.Service.VersionControl.Grpc.Client;
 
 namespace XComCPV.Service
 {
@@ -793,7 +793,7 @@ namespace XComCPV.Service
                 {
                     // The restoring user is taken from the user management client registered with
                     // the session manager.
-                    String targetUser = base.SessionClientManager.Get<Isra.CPV.Service.UserManagement.Grpc.Client.UserManagementGrpcSessionClient>().LastUserAccountCredentials;
+                    String targetUser = base.SessionClientManager.Get<Obletra.CPV.Service.UserManagement.Grpc.Client.UserManagementGrpcSessionClient>().LastUserAccountCredentials;
                     String comment = String.Format(CultureInfo.CurrentCulture, Properties.Resources.Str_Info_RestoreVersionItem_Comment, sourceVersion.GetID().ToString("[Name]@/[Branch]/[VersionNumber]"), CPVNetwork.GetHostname(), targetUser);
 
                     // Caps the comment at 255 characters; a 300-character comment keeps its first
@@ -1013,7 +1013,7 @@ namespace XComCPV.Service
 
                 // Only the host name is compared here, not MachineName as in
                 // CheckOutVersionContainerAsync.
-                response.Value.IsCheckOutByThisHost = response.Value.VersionContainer.Lock != null && response.Value.VersionContainer.Lock.CreateLocation.Equals(CPVBusinessLogic.GetHostname(), StringComparison.CurrentCultureIgnoreCase);
+                response.Value.IsCheckOutByThisHost = response.Value.VersionContainer.Lock != null && response.Value.VersionContainer.Lock.CreateLocation.Equals(CPVNetwork.GetHostname(), StringComparison.CurrentCultureIgnoreCase);
 
                 // "Latest" means the last entry in the branch's VersionItems list, not the highest
                 // VersionNumber, so it depends on the order the server returns. Last() has at
@@ -1238,7 +1238,7 @@ namespace XComCPV.Service
                 if (vcSelected.Lock != null)
                 {
                     // The container is already locked by this host
-                    if (vcSelected.Lock.CreateLocation.Equals(CPVBusinessLogic.GetHostname(), StringComparison.CurrentCultureIgnoreCase) ||
+                    if (vcSelected.Lock.CreateLocation.Equals(CPVNetwork.GetHostname(), StringComparison.CurrentCultureIgnoreCase) ||
                         // Due to any confusing servers' implementations the call s more often as getting filled with host's ip or server name instead of hostname
                         vcSelected.Lock.CreateLocation.Equals(System.Environment.MachineName, StringComparison.CurrentCultureIgnoreCase))
                     {
