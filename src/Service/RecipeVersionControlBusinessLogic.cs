@@ -1095,7 +1095,7 @@ namespace XComCPV.Service
                     {
                         ID = MessageID.ServiceError,
                         Level = MessageLevel.SYSTEM_ERROR,
-                        Text = String.Format(Properties.Resources.CrtVersionContainerDoNotExist, recipe.CrtVersionGuid),
+                        Text = String.Format(Properties.Resources.CrtVersionItemDoNotExist, recipe.CrtVersionGuid, viContainerResponse.Value[0].GetID().ToString("[Name]")),
                     });
 
                     return response;
