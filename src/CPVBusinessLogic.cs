@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using Obletra.CPV.Core.Model;
 using Obletra.CPV.Core.Model.Base;

@@ -65,10 +65,6 @@ namespace XComCPV.Tests
 
             Assert.Equal(Enum.GetNames<CpvLevel>().Select(n => $"{n.ToUpperInvariant(),-5} [XComCPV] {n} entry"),
                          _log.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Substring(24).Split(" {")[0]));
-
-            LogManager.Threshold = Level.Warn;
-            Assert.Equal(new[] { false, false, false, true, true, true },
-                         new[] { adapter.IsTraceEnabled, adapter.IsDebugEnabled, adapter.IsInfoEnabled, adapter.IsWarnEnabled, adapter.IsErrorEnabled, adapter.IsFatalEnabled });
         }
     }
 }

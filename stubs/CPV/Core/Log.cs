@@ -25,7 +25,6 @@ namespace Obletra.CPV.Core.Log.Interf
 
     public class LogCallbackItemEventArgs : EventArgs
     {
-        public LogEntry Entry { get; set; }
     }
 
     public interface ILog

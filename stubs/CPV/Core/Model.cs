@@ -65,11 +65,6 @@ namespace Obletra.CPV.Core.Model.Base
             }
             return text;
         }
-
-        public override string ToString()
-        {
-            return ToString("[Path]/[Name]");
-        }
     }
 }
 
