@@ -85,22 +85,24 @@ namespace Obletra.CPV.Server
 
         internal IGenericResponse<bool> DeleteVersionContainers(IUserSessionContext session, IList<IIdentifier> ids)
         {
-            GenericResponse<bool> response = new GenericResponse<bool>();
-            UserSessionContext user = OpenSession(session, response);
-            List<VersionContainer> found = user == null ? null : Lockable(ids.Select(id => id.GuidKey), user.Location, response);
-            if (response.Messages.Count == 0)
-            {
-                _containers.RemoveAll(found.Contains);
-                response.Value = true;
-            }
-            return response;
+            return ChangeContainers(session, ids, null, (found, location) => _containers.RemoveAll(found.Contains));
+        }
+
+        internal IGenericResponse<bool> CheckOutVersionContainers(IUserSessionContext session, IList<IIdentifier> ids, string lockLocation)
+        {
+            return ChangeContainers(session, ids, lockLocation, (found, location) => found.ForEach(vc => vc.Lock = new Lock { CreateLocation = location }));
+        }
+
+        internal IGenericResponse<bool> ReleaseVersionContainers(IUserSessionContext session, IList<IIdentifier> ids)
+        {
+            return ChangeContainers(session, ids, null, (found, location) => found.ForEach(vc => vc.Lock = null));
         }
 
         /// <summary>
-        ///     Locks the containers for the location; refused as a whole when any is unknown or
-        ///     locked by another location.
+        ///     Changes the containers for the location (lockLocation, else the session's); refused as
+        ///     a whole when any is unknown or locked by another location.
         /// </summary>
-        internal IGenericResponse<bool> CheckOutVersionContainers(IUserSessionContext session, IList<IIdentifier> ids, string lockLocation)
+        private IGenericResponse<bool> ChangeContainers(IUserSessionContext session, IList<IIdentifier> ids, string lockLocation, Action<List<VersionContainer>, string> change)
         {
             GenericResponse<bool> response = new GenericResponse<bool>();
             UserSessionContext user = OpenSession(session, response);
@@ -108,24 +110,7 @@ namespace Obletra.CPV.Server
             List<VersionContainer> found = user == null ? null : Lockable(ids.Select(id => id.GuidKey), location, response);
             if (response.Messages.Count == 0)
             {
-                found.ForEach(vc => vc.Lock = new Lock { CreateLocation = location });
-                response.Value = true;
-            }
-            return response;
-        }
-
-        /// <summary>
-        ///     Releases the caller's locks; refused as a whole when any container is unknown or
-        ///     locked by another location.
-        /// </summary>
-        internal IGenericResponse<bool> ReleaseVersionContainers(IUserSessionContext session, IList<IIdentifier> ids)
-        {
-            GenericResponse<bool> response = new GenericResponse<bool>();
-            UserSessionContext user = OpenSession(session, response);
-            List<VersionContainer> found = user == null ? null : Lockable(ids.Select(id => id.GuidKey), user.Location, response);
-            if (response.Messages.Count == 0)
-            {
-                found.ForEach(vc => vc.Lock = null);
+                change(found, location);
                 response.Value = true;
             }
             return response;
