@@ -43,7 +43,7 @@ namespace XComCPV.Service
 
         /// <summary>
         /// Only this constructor sets _businessLogic and _umService. The other constructor leaves
-        /// both null, and WriteInspectionSystemMonitorEntry relies on them.
+        /// both null, and WriteInspectionSystemMonitorEntry relies on _umService.
         /// </summary>
         public InspectionSystemMonitorBusinessLogic(IGrpcSessionClientManager manager, CPVBusinessLogic businessLogic) :
             base(manager)
@@ -437,7 +437,7 @@ namespace XComCPV.Service
                         // the response updates run there too.
                         IGenericResponse<IList<InspectionSystemMonitorEntry>> responseWrite =
                             await Client.SaveInspectionSystemMonitorEntryAsync(responseLogon.Value, new List<InspectionSystemMonitorEntry>() { monitorEntry }, false,
-                                                                                     _businessLogic.HandelResponseErrorCodes).ConfigureAwait(true);
+                                                                                     _businessLogic?.HandelResponseErrorCodes ?? false).ConfigureAwait(true);
                         response.Messages.AddRange(responseWrite.Messages);
                         // True only when the highest message level from the save is OK; any
                         // warning or error makes it false.

@@ -212,6 +212,20 @@ namespace XComCPV.Tests
         }
 
         [Fact]
+        public async Task WriteInspectionSystemMonitorEntry_WithoutACPVBusinessLogic_SavesTheFallbackTypeAndLocation()
+        {
+            using (new GpDataFolder())
+            using (CpvFixture fixture = new CpvFixture())
+            {
+                InspectionSystemMonitorBusinessLogic monitor = new InspectionSystemMonitorBusinessLogic(fixture.Cpv.InspectionSystemBusinessLogic.SessionClientManager, null);
+
+                Assert.True((await monitor.WriteInspectionSystemMonitorEntry()).Value);
+                InspectionSystemMonitorEntry entry = Assert.Single(fixture.Server.InspectionSystemMonitorEntries);
+                Assert.Equal((InspectorType.RecipeManager, ""), (entry.InspectorType, entry.Location));
+            }
+        }
+
+        [Fact]
         public async Task WriteInspectionSystemMonitorEntry_WhereNoServerAnswers_IsFalseWithASevereError()
         {
             using (new GpDataFolder())
