@@ -485,12 +485,12 @@ namespace XComCPV.Service
                     if (string.IsNullOrEmpty(id.ContentType) ||
                         !id.ContentType.Equals(VersionContainerContentType.Recipe.ToString(), StringComparison.CurrentCultureIgnoreCase))
                     {
-                        throw new ArgumentOutOfRangeException("Invalid container type", "id");
+                        throw new ArgumentOutOfRangeException("id", "Invalid container type");
                     }
 
                     if (String.IsNullOrEmpty(id.Tag) && id.Branch.Count == 0)
                     {
-                        throw new ArgumentOutOfRangeException("Invalid id due to missing version information", "id");
+                        throw new ArgumentOutOfRangeException("id", "Invalid id due to missing version information");
                     }
 
                     // Path[1] must hold the name of an InspectorType member. Otherwise Enum.Parse
@@ -985,7 +985,7 @@ namespace XComCPV.Service
 
                 // Provide information about the version item  
                 IEnumerable<VersionItem> viLatest = viContainerResponse.Value.Where(vc => vc.ContentType.Equals(VersionContainerContentType.Recipe.ToString(), StringComparison.CurrentCultureIgnoreCase) &&
-                                                                                          vc.InspectorType == _businessLogic.InspectorType &&
+                                                                                          (_businessLogic == null || vc.InspectorType == _businessLogic.InspectorType) &&
                                                                                           vc.Status.IsActive)
                     .SelectMany(vc => vc.Branches.SelectMany(b => b.VersionItems.OrderByDescending(v => v.VersionNumber).Take(1)));
 
@@ -1230,7 +1230,7 @@ namespace XComCPV.Service
                 recipe.Tag = responseItem.Value;
                 // Relies on the item returned by GetVersionItemAsync having its Branch and
                 // VersionContainer back-references filled in. A missing link throws and ends in
-                // the silent false above.
+                // the catch below as a ServiceError.
                 VersionContainer vcSelected = responseItem.Value.Branch.VersionContainer;
 
                 // Perhaps the container is locked by calling host?
@@ -1264,9 +1264,9 @@ namespace XComCPV.Service
             }
             catch (Exception e)
             {
-                // Exceptions are only logged. The caller gets Value false with no message, so
-                // false alone does not tell a refused lock from a failure.
                 Logger.Error(e.ToString());
+
+                vcReturn.Messages.Add(new Message { ID = MessageID.ServiceError, Level = MessageLevel.SYSTEM_ERROR, Text = e.ToString() });
             }
             finally
             {
@@ -1297,7 +1297,6 @@ namespace XComCPV.Service
             {
 
                 // A null container gives Value false with no message and no server call.
-                // Exceptions are swallowed the same way.
                 if (vcs != null)
                 {
                     return await base.CheckInVersionContainerAsync(new List<IIdentifier> { vcs.GetID() }, true);
@@ -1307,6 +1306,8 @@ namespace XComCPV.Service
             catch (Exception e)
             {
                 Logger.Error(e.ToString());
+
+                vcReturn.Messages.Add(new Message { ID = MessageID.ServiceError, Level = MessageLevel.SYSTEM_ERROR, Text = e.ToString() });
             }
             finally
             {

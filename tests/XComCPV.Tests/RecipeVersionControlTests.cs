@@ -1,14 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Obletra.CPV.Core.Model.Base;
 using Obletra.CPV.Core.Model.Service;
+using Obletra.CPV.Server;
 using Obletra.CPV.Service.VersionControl.Interf;
 using XComCPV.Properties;
 using XComCPV.Service;
+using XCore.Logging;
 using XComFileSystem.RecipeConfig;
 using Xunit;
 
@@ -33,6 +36,8 @@ namespace XComCPV.Tests
 
         public void Dispose()
         {
+            LogManager.Writer = Console.Error;
+            LogManager.Threshold = Level.Info;
             _fixture.Dispose();
         }
 
@@ -244,11 +249,54 @@ namespace XComCPV.Tests
             Assert.True((await _vcs.CheckInVersionContainerAsync(vc)).Value);
             Assert.Null((await Find(vc)).Lock);
 
+            // Built with the host's log, address and session only, without the CPVBusinessLogic.
+            RecipeVersionControlBusinessLogic alone = new RecipeVersionControlBusinessLogic(_vcs.SessionClientManager.LogManager, _vcs.SessionClientManager.InitContext, _vcs.UserSessionContext);
+            IGenericResponse<UpdateRecipeInformation> aloneInfo = await alone.GetVersionItemInformationAsync(recipe);
+            Assert.Empty(aloneInfo.Messages);
+            Assert.True(aloneInfo.Value.IsAccessable && aloneInfo.Value.IsLatest);
+
             await _vcs.AddVersionItemAsync(new VersionItem { Branch = (await Find(vc)).Branches[0] });
             IGenericResponse<UpdateRecipeInformation> older = await _vcs.GetVersionItemInformationAsync(recipe);
             Assert.False(older.Value.IsAccessable || older.Value.IsLatest);
             IMessage hint = older.Messages.Single();
             Assert.Equal((MessageID.Ok, MessageLevel.FUNCTIONAL_INFO, Resources.CrtRefreshRecipe), (hint.ID, hint.Level, hint.Text));
+        }
+
+        [Fact]
+        public async Task CheckOut_WhereTheConnectionDropsAfterTheLookup_IsFalseWithAServiceError()
+        {
+            VersionContainer vc = await SavedRecipe("", "Bottle", "v1");
+            LogManager.Threshold = Level.Trace;
+            LogManager.Writer = new ServerStopper(_fixture.Server, "Exiting <GetVersionItemAsync>");
+
+            IGenericResponse<bool> checkOut = await _vcs.CheckOutVersionContainerAsync(RecipeOf(vc.Branches[0].VersionItems[0]), null);
+
+            Assert.False(checkOut.Value);
+            Assert.Equal(MessageID.ServiceError, checkOut.Messages.Single().ID);
+        }
+
+        /// <summary>
+        ///     A host log that stops the server once a line with the text is written, as if the
+        ///     connection dropped right after that step.
+        /// </summary>
+        private sealed class ServerStopper : StringWriter
+        {
+            private readonly CpvServer _server;
+            private readonly string _text;
+
+            public ServerStopper(CpvServer server, string text)
+            {
+                _server = server;
+                _text = text;
+            }
+
+            public override void WriteLine(string value)
+            {
+                if (value.Contains(_text))
+                {
+                    _server.Dispose();
+                }
+            }
         }
 
         [Fact]
