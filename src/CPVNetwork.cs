@@ -325,7 +325,7 @@ namespace XComCPV
                         }
                         else
                         {
-                            text = text = "CPV Service: " + readableName + Environment.NewLine + "Client not available" + Environment.NewLine;
+                            text = "CPV Service: " + readableName + Environment.NewLine + "Client not available" + Environment.NewLine;
                         }
                         OnMessage(text);
                     }

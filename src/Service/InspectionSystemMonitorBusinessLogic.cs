@@ -49,7 +49,7 @@ namespace XComCPV.Service
             base(manager)
         {
             Init();
-            this._businessLogic = businessLogic; ;
+            this._businessLogic = businessLogic;
             // _umService supplies the service logon and logout used when writing the entry.
             this._umService = manager.Get<UserManagementBusinessLogic>();
         }
@@ -69,9 +69,6 @@ namespace XComCPV.Service
             // Open VisionComponent.xml file
             DirectoryEx dir = DirManager.Instance.GpData.Config;
             String strDirConfigPath = dir.AbsPath;
-
-            String name = String.Empty;
-            String strLocalHostIP = String.Empty;
 
             String Ecd_VisionComponent = "VisionComponent";
             Ecd_VisionComponent = Path.Combine(strDirConfigPath, Ecd_VisionComponent + ".xml");
@@ -130,7 +127,6 @@ namespace XComCPV.Service
             // Open VisionComponent.xml file
             DirectoryEx dir = DirManager.Instance.GpData.Config;
             String strDirConfigPath = dir.AbsPath;
-            String strLocalHostIP = String.Empty;
 
             String Ecd_VisionComponent = "VisionComponent";
             Ecd_VisionComponent = Path.Combine(strDirConfigPath, Ecd_VisionComponent + ".xml");
@@ -343,7 +339,6 @@ namespace XComCPV.Service
         private static string GetCalibrationReportData(string value)
         {
             string directoryPath = DirManager.Instance.GpData.Config.InspectionProgram.Report.AbsPath;
-            DateTime mostRecentCalibrationDate = DateTime.Now;
             string mostRecentOperator = string.Empty;
             string ecdFileName = "machine_info";
 
@@ -354,9 +349,6 @@ namespace XComCPV.Service
             // malformed file does throw from LoadXml, and only the public callers catch that.
             if (File.Exists(ecdFileName))
             {
-                var fi = new FileInfo(ecdFileName);
-                var lastmod = fi.LastWriteTime;
-
                 String strxml = File.ReadAllText(ecdFileName);
 
                 XmlDocument doc = new XmlDocument();
