@@ -336,10 +336,10 @@ namespace XComCPV.Service
         // GetCalibrationReportData
         //   Gets the specified value from the main calibration report file
         //=====================================================================
-        private static string GetCalibrationReportData(string value)
+        private static string GetCalibrationReportData(string elementName)
         {
             string directoryPath = DirManager.Instance.GpData.Config.InspectionProgram.Report.AbsPath;
-            string mostRecentOperator = string.Empty;
+            string reportValue = string.Empty;
             string ecdFileName = "machine_info";
 
             ecdFileName = Path.Combine(directoryPath, ecdFileName + ".xml");
@@ -355,13 +355,13 @@ namespace XComCPV.Service
                 doc.LoadXml(strxml);
                 // GetElementsByTagName matches at any depth. When several elements share the name,
                 // the last one in document order wins, because each overwrites the one before.
-                var CalibrationDataElements = doc.GetElementsByTagName(value);
-                foreach (var key in CalibrationDataElements)
+                var CalibrationDataElements = doc.GetElementsByTagName(elementName);
+                foreach (var element in CalibrationDataElements)
                 {
-                    mostRecentOperator = (key as XmlNode).InnerText;
+                    reportValue = (element as XmlNode).InnerText;
                 }
             }
-            return mostRecentOperator;
+            return reportValue;
         }
 
         //=====================================================================
