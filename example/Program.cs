@@ -1,5 +1,5 @@
 // The host program's part, and no more: it sets the GP data root, starts the stand-in CPV server,
-// and runs each job of XComCPV through CPVBusinessLogic and CPVNetwork, printing what comes back.
+// and runs each part of XComCPV through CPVBusinessLogic and CPVNetwork, printing what comes back.
 // Arguments: [address port] of the CPV server; the default is the stand-in started here.
 using System;
 using System.Collections.Generic;
